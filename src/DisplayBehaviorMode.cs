@@ -1,0 +1,7 @@
+namespace SmartAwake;
+
+public enum DisplayBehaviorMode
+{
+    KeepScreenOn,
+    TurnScreenOffNoLock
+}

@@ -1,0 +1,8 @@
+namespace SmartAwake;
+
+public enum MainMode
+{
+    StayAwakeUntilCondition,
+    StayAwakeIndefinitely,
+    PowerTimer
+}

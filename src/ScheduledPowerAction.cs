@@ -1,0 +1,9 @@
+namespace SmartAwake;
+
+public enum ScheduledPowerAction
+{
+    None,
+    Sleep,
+    Hibernate,
+    ShutDown
+}

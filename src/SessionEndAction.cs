@@ -1,0 +1,9 @@
+namespace SmartAwake;
+
+public enum SessionEndAction
+{
+    AllowSleep,
+    Sleep,
+    Hibernate,
+    ShutDown
+}

@@ -1,0 +1,7 @@
+namespace SmartAwake;
+
+public enum StayAwakeCondition
+{
+    DownloadsFinish,
+    SpecificTaskFinishes
+}
