@@ -372,6 +372,7 @@ namespace SmartAwake
                 if (SetProperty(ref _isIndefiniteActive, value))
                 {
                     OnPropertyChanged(nameof(IndefiniteButtonText));
+                    OnPropertyChanged(nameof(IndefiniteStatusText));
                     OnPropertyChanged(nameof(CanChangeMode));
                     NotifyHeroProperties();
                     // Starts or stops the one-second ticks that update the hold's elapsed time.
