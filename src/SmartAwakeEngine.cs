@@ -118,9 +118,7 @@ public sealed class SmartAwakeEngine : IDisposable
             {
                 // The busiest detector counts.
                 double speed = _detectors.Count == 0 ? 0 : _detectors.Max(d => d.GetDownloadSpeed());
-                SmartAwakeStatus status;
-                lock (_sync) status = Evaluate(speed, DateTime.Now);
-                StatusChanged?.Invoke(this, status);
+                StatusChanged?.Invoke(this, Evaluate(speed, DateTime.Now));
             }
             catch (Exception ex)
             {
