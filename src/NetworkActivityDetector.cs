@@ -13,6 +13,7 @@ public sealed class NetworkActivityDetector : IActivityDetector
     public string Name => "Network Interface";
 
     private long _lastTotalBytes;
+    private string _lastInterfaceIds = string.Empty;
     private DateTime _lastSampleTime;
     private volatile bool _isWarmedUp;
     private bool _disposed;
@@ -22,7 +23,7 @@ public sealed class NetworkActivityDetector : IActivityDetector
         try
         {
             // Take initial byte reading
-            var firstBytes = GetTotalBytesReceived();
+            var firstBytes = GetTotalBytesReceived(out _lastInterfaceIds);
             _lastTotalBytes = firstBytes;
             _lastSampleTime = DateTime.UtcNow;
 
@@ -48,14 +49,14 @@ public sealed class NetworkActivityDetector : IActivityDetector
         if (!_isWarmedUp)
         {
             // First call: set baseline and return 0
-            _lastTotalBytes = GetTotalBytesReceived();
+            _lastTotalBytes = GetTotalBytesReceived(out _lastInterfaceIds);
             _lastSampleTime = DateTime.UtcNow;
             _isWarmedUp = true;
             return 0;
         }
 
         var now = DateTime.UtcNow;
-        var currentBytes = GetTotalBytesReceived();
+        var currentBytes = GetTotalBytesReceived(out var interfaceIds);
         var secondsElapsed = (now - _lastSampleTime).TotalSeconds;
 
         // The clock may not have moved between two quick calls; returning here leaves the old
@@ -63,14 +64,17 @@ public sealed class NetworkActivityDetector : IActivityDetector
         if (secondsElapsed <= 0) return 0;
 
         // Bytes per second since the last sample, for example 5,242,880 bytes over 2 s gives
-        // 2,621,440 B/s. A counter drop, such as when an interface goes down, gives a negative
-        // value, which is reported as 0.
+        // 2,621,440 B/s. A counter drop gives a negative value, which is reported as 0. When an
+        // interface went up or down, the totals cover different interfaces, so the sample only
+        // sets the new baseline and is reported as 0.
         var speed = (currentBytes - _lastTotalBytes) / secondsElapsed;
+        var sameInterfaces = interfaceIds == _lastInterfaceIds;
         _lastTotalBytes = currentBytes;
+        _lastInterfaceIds = interfaceIds;
         _lastSampleTime = now;
 
         // Guard against NaN, Infinity, negative values
-        if (double.IsNaN(speed) || double.IsInfinity(speed) || speed < 0)
+        if (!sameInterfaces || double.IsNaN(speed) || double.IsInfinity(speed) || speed < 0)
             return 0;
 
         return speed;
@@ -78,11 +82,12 @@ public sealed class NetworkActivityDetector : IActivityDetector
 
     /// <summary>
     /// Adds up only interfaces that are up and not loopback, so when an interface goes up or down
-    /// the total jumps between two samples.
+    /// the total jumps between two samples. The ids of the interfaces counted come back too.
     /// </summary>
-    private static long GetTotalBytesReceived()
+    private static long GetTotalBytesReceived(out string interfaceIds)
     {
         long total = 0;
+        interfaceIds = string.Empty;
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             if (nic.OperationalStatus != OperationalStatus.Up) continue;
@@ -90,6 +95,7 @@ public sealed class NetworkActivityDetector : IActivityDetector
             try
             {
                 total += nic.GetIPStatistics().BytesReceived;
+                interfaceIds += nic.Id + ";";
             }
             catch { /* interface may not support stats */ }
         }
