@@ -771,7 +771,7 @@ namespace SmartAwake
                 _shutdownTask ??= ShutdownCoreAsync();
                 shutdownTask = _shutdownTask;
             }
-            await shutdownTask;
+            await shutdownTask.ConfigureAwait(false);
         }
 
         public void Dispose()
@@ -780,7 +780,8 @@ namespace SmartAwake
             {
                 // Waits at most five seconds. On timeout, Wait returns false and teardown carries
                 // on without being awaited. Failures inside the teardown come back wrapped in an
-                // AggregateException.
+                // AggregateException. The teardown's awaits do not resume on the UI thread, so
+                // blocking it here does not hold them up.
                 ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
             }
             catch (AggregateException ex)
@@ -806,7 +807,7 @@ namespace SmartAwake
             _cts.Cancel();
             try
             {
-                await _engine.WaitForStopAsync();
+                await _engine.WaitForStopAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -1742,9 +1743,11 @@ namespace SmartAwake
         private static DateTime BuildDateTime(DateTime date, string timeText, string fieldName)
         {
             // Tries strict HH:mm first, then falls back to general TimeSpan parsing, which also
-            // accepts forms such as "7:05".
-            if (!TimeSpan.TryParseExact(timeText, @"hh\:mm", CultureInfo.InvariantCulture, out TimeSpan time)
-                && !TimeSpan.TryParse(timeText, CultureInfo.InvariantCulture, out time))
+            // accepts forms such as "7:05". General parsing reads a bare number such as "7" as
+            // days, so a time of a whole day or more is rejected.
+            if ((!TimeSpan.TryParseExact(timeText, @"hh\:mm", CultureInfo.InvariantCulture, out TimeSpan time)
+                 && !TimeSpan.TryParse(timeText, CultureInfo.InvariantCulture, out time))
+                || time >= TimeSpan.FromDays(1))
             {
                 throw new InvalidOperationException($"{fieldName} must use HH:mm format.");
             }
